@@ -90,6 +90,8 @@ namespace QUATEVIA.API.PP.HAD.PAPRICA
             while ((sRPSS = srFichRPSS.ReadLine()) != null)
             {
                 lNbLu++;
+                iNbGHT = 0;
+                sNbGHT = "";
 
                 iLgRPSS = sRPSS.Length;
 

@@ -83,9 +83,9 @@ namespace QUATEVIA.API.PP.HAD.PAPRICA
 
             // All three files use the system's default ANSI code page; the result and log files
             // are overwritten, not appended.
-            System.IO.StreamReader srFichRPSS = new System.IO.StreamReader(ficRPSS, System.Text.Encoding.Default);
-            System.IO.StreamWriter swFichRes = new System.IO.StreamWriter(ficRes, append: false, encoding: System.Text.Encoding.Default);
-            System.IO.StreamWriter swFichLog = new System.IO.StreamWriter(ficLog, append: false, encoding: System.Text.Encoding.Default);
+            using System.IO.StreamReader srFichRPSS = new System.IO.StreamReader(ficRPSS, System.Text.Encoding.Default);
+            using System.IO.StreamWriter swFichRes = new System.IO.StreamWriter(ficRes, append: false, encoding: System.Text.Encoding.Default);
+            using System.IO.StreamWriter swFichLog = new System.IO.StreamWriter(ficLog, append: false, encoding: System.Text.Encoding.Default);
 
             while ((sRPSS = srFichRPSS.ReadLine()) != null)
             {

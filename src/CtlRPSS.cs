@@ -104,10 +104,10 @@ namespace QUATEVIA.API.PP.HAD.PAPRICA
                     continue;
                 }
 
-                // 999 - 676 is 323, which equals 229 + 10 + 4 × 21, the longest grouped record;
-                // anything outside 229..323 is rejected before any substring is taken, which also
-                // makes the three-character type read below possible.
-                if (iLgRPSS < TAILL_RPSS_FIXE || iLgRPSS > 999 - 676)
+                // The longest grouped record is 229 + 10 + 4 × 21 = 323 characters; anything
+                // outside 229..323 is rejected before any substring is taken, which also makes the
+                // three-character type read below possible.
+                if (iLgRPSS < TAILL_RPSS_FIXE || iLgRPSS > TAILL_RPSS_FIXE + TAIL_INFO_GRP + NB_MAX_GHT * TAILL_GHT)
                 {
                     lNbErr++;
                     swFichLog.WriteLine("[LONGUEUR INCORRECTE]:[{0}]", sRPSS);

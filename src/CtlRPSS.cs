@@ -116,7 +116,7 @@ namespace QUATEVIA.API.PP.HAD.PAPRICA
                 }
 
                 // check si message supporté.
-                sTypEnrRPSS = sRPSS.Substring(0, 3).ToUpper();
+                sTypEnrRPSS = sRPSS.Substring(OFS_VER_FMT, TAIL_VER_FMT).ToUpper();
                 // The type match ignores case because of ToUpper; ungrouped types get no group
                 // block and no entries, grouped types get both, and -1 marks an unknown type.
                 switch (sTypEnrRPSS)
@@ -154,7 +154,7 @@ namespace QUATEVIA.API.PP.HAD.PAPRICA
                         // For a 229-character H02 or HA2 line, position 238 does not exist, so
                         // Substring throws and the catch lets the line through, because its length
                         // formula multiplies the count by 0.
-                        sNbGHT = sRPSS.Substring(OFS_NB_GHT, 1).Trim();
+                        sNbGHT = sRPSS.Substring(OFS_NB_GHT, TAIL_NB_GHT).Trim();
                         iNbGHT = Convert.ToInt32(sNbGHT);
                     }
                     catch
